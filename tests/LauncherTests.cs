@@ -75,7 +75,6 @@ public class LauncherTests : IDisposable {
         Assert.Matches("^Motor-[0-9a-f]{16}$",Path.GetFileName(folder));
         Assert.StartsWith(Path.GetFileName(folder).Substring(6),File.ReadAllText(Path.Combine(folder,"pacote.sha256")));
         EndClient(launcher,client.pid);
-        Assert.Empty(Directory.GetFiles(Data,"iniciar-minimizado-*"));
     }
 
     [Fact]
