@@ -12,7 +12,6 @@ public static class PrileBex {
         bool minimized=!string.IsNullOrEmpty(flag) && File.Exists(flag);
         if(minimized) File.Delete(flag);
         Console.WriteLine("PrileBex pid="+Process.GetCurrentProcess().Id+" args="+string.Join(" ",args)+" minimized="+minimized);
-        Console.Out.Flush();
         Application.Run(new Form(){Text="PrileBex",WindowState=minimized?FormWindowState.Minimized:FormWindowState.Normal});
     }
 }
