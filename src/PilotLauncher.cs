@@ -145,13 +145,13 @@ public sealed class PilotLauncher : Form {
 public static class PrileBexProtocol {
     public static string Arguments(string[] args) {
         if(args.Length==0) return "";
-        if(args.Length!=1) throw new ArgumentException("Abra a conexão pela botão da Central IxraNor.".Replace("pela botão","pelo botão"));
+        if(args.Length!=1) throw new ArgumentException("Abra a conexão pelo botão da Central IxraNor.");
         // \A and \z anchor the whole string. A session link needs exactly 64 lowercase hex
         // characters.
-        var cuba=Regex.Match(args[0],@"\Amfdesk://session/([a-f0-9]{64})\z",RegexOptions.CultureInvariant);
-        if(cuba.Success) return "\"mfdeskcompleto://ixranor-session/"+cuba.Groups[1].Value+"\"";
-        var atum=Regex.Match(args[0],@"\Amfdesk://(connection/new|file-transfer)/([0-9]{6,12})(\?relay=true)?\z",RegexOptions.CultureInvariant);
-        if(!atum.Success) throw new ArgumentException("Link PrileBex não reconhecido. Abra a conexão pela Central IxraNor.");
-        return "\"mfdeskcompleto://"+atum.Groups[1].Value+"/"+atum.Groups[2].Value+atum.Groups[3].Value+"\"";
+        var session=Regex.Match(args[0],@"\Amfdesk://session/([a-f0-9]{64})\z",RegexOptions.CultureInvariant);
+        if(session.Success) return "\"mfdeskcompleto://ixranor-session/"+session.Groups[1].Value+"\"";
+        var link=Regex.Match(args[0],@"\Amfdesk://(connection/new|file-transfer)/([0-9]{6,12})(\?relay=true)?\z",RegexOptions.CultureInvariant);
+        if(!link.Success) throw new ArgumentException("Link PrileBex não reconhecido. Abra a conexão pela Central IxraNor.");
+        return "\"mfdeskcompleto://"+link.Groups[1].Value+"/"+link.Groups[2].Value+link.Groups[3].Value+"\"";
     }
 }
