@@ -50,7 +50,7 @@ public sealed class PilotLauncher : Form {
         try{
             status.ForeColor=Color.FromArgb(16,43,72);
             status.Text="Preparando PrileBex QuickSuporte...";
-            string privateInstall=await System.Threading.Tasks.Task.Run(()=>{
+            string folder=await System.Threading.Tasks.Task.Run(()=>{
                 string programFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),Identity);
                 string programmed=Path.Combine(programFolder,"PrileBexQuickSuporte.exe");
                 // When the service marker exists, the installed copy is the only option. A missing
@@ -85,7 +85,6 @@ public sealed class PilotLauncher : Form {
                 ClientFiles.PrivateDirectory(folder);
                 return folder;
             });
-            string folder=privateInstall;
             // The service marker is checked again in the chosen folder. Private folders never
             // contain it, so they always start PrileBex.exe.
             string executable=File.Exists(Path.Combine(folder,"ixranor-servico-v1.txt"))?"PrileBexQuickSuporte.exe":"PrileBex.exe";
@@ -102,19 +101,17 @@ public sealed class PilotLauncher : Form {
                 File.WriteAllText(minimizeFlag,"1");                 // só uma execução consome este flag
                 startInfo.EnvironmentVariables["PRILEBEX_MINIMIZE_ONCE"]=minimizeFlag;
             }
-            Action restore=null, wait=null;
-
             using(var process=Process.Start(startInfo)){
                 Hide();
                 tray=new NotifyIcon(); tray.Icon=Icon; tray.Text=Product; tray.Visible=true;
                 // 9 is the Win32 restore command. Errors are ignored because the process may
                 // already have exited or have no window yet.
-                var menu=new ContextMenuStrip(); restore=()=>{ try{ process.Refresh(); IntPtr h=process.MainWindowHandle; if(h!=IntPtr.Zero){ ShowWindow(h,9); SetForegroundWindow(h); } }catch{} };
+                var menu=new ContextMenuStrip(); Action restore=()=>{ try{ process.Refresh(); IntPtr h=process.MainWindowHandle; if(h!=IntPtr.Zero){ ShowWindow(h,9); SetForegroundWindow(h); } }catch{} };
                 menu.Items.Add("Abrir PrileBex QuickSuporte",null,(x,y)=>restore());
                 tray.ContextMenuStrip=menu; tray.DoubleClick+=(x,y)=>restore();
                 // Waiting runs on a worker thread so the UI thread keeps serving the tray menu
                 // while the client is open.
-                wait=() => process.WaitForExit(); await System.Threading.Tasks.Task.Run(wait);
+                await System.Threading.Tasks.Task.Run(()=>process.WaitForExit());
                 if(tray!=null){ tray.Visible=false; tray.Dispose(); tray=null; }
                 if(minimizeFlag!=null && File.Exists(minimizeFlag)) File.Delete(minimizeFlag);
                 string diagFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"IxraNor",Identity);
