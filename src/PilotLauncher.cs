@@ -52,15 +52,15 @@ public sealed class PilotLauncher : Form {
             status.Text="Preparando PrileBex QuickSuporte...";
             string folder=await System.Threading.Tasks.Task.Run(()=>{
                 string programFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),Identity);
-                string programmed=Path.Combine(programFolder,"PrileBexQuickSuporte.exe");
+                string programExe=Path.Combine(programFolder,"PrileBexQuickSuporte.exe");
                 // When the service marker exists, the installed copy is the only option. A missing
                 // executable or any hash mismatch throws instead of falling back to the bundled
                 // package.
                 if(File.Exists(Path.Combine(programFolder,"ixranor-servico-v1.txt"))){
                     var dll=Encoding.ASCII.GetString(ClientFiles.Resource("service-dll.sha256")).Trim();
                     var exe=Encoding.ASCII.GetString(ClientFiles.Resource("service-exe.sha256")).Trim();
-                    if(!File.Exists(programmed)||ClientFiles.Hash(File.ReadAllBytes(Path.Combine(programFolder,"librustdesk.dll")))!=dll||
-                       ClientFiles.Hash(File.ReadAllBytes(programmed))!=exe) throw new IOException("A instalação de acesso antes do login está incompleta. Reaplique o pacote IxraNor.");
+                    if(!File.Exists(programExe)||ClientFiles.Hash(File.ReadAllBytes(Path.Combine(programFolder,"librustdesk.dll")))!=dll||
+                       ClientFiles.Hash(File.ReadAllBytes(programExe))!=exe) throw new IOException("A instalação de acesso antes do login está incompleta. Reaplique o pacote IxraNor.");
                     return programFolder;
                 }
                 var zip=ClientFiles.Resource("prilebex.zip");
