@@ -38,7 +38,7 @@ public sealed class PilotLauncher : Form {
         AcceptButton=open;
         open.Click+=async(s,e)=>await StartNative();
         Shown+=async(s,e)=>await StartNative();
-        // Closing is blocked while a start or wait is in progress. Line 105 clears busy first so
+        // Closing is blocked while a start or wait is in progress. StartNative clears busy first so
         // that its own Close succeeds.
         FormClosing+=(s,e)=>{ if(busy) e.Cancel=true; };
     }
